@@ -73,6 +73,8 @@ static void write_utf8(FILE *out, const uint16_t *value)
     }
 }
 
+static unsigned long add_ref(ShellLink *link) { return (unsigned long)__atomic_add_fetch(&link->refs, 1, __ATOMIC_SEQ_CST); }
+
 static HRESULT query_interface(ShellLink *link, const GUID *iid, void **result)
 {
     if (!result) return E_POINTER;
@@ -82,7 +84,7 @@ static HRESULT query_interface(ShellLink *link, const GUID *iid, void **result)
         *result = NULL;
         return E_NOINTERFACE;
     }
-    __atomic_add_fetch(&link->refs, 1, __ATOMIC_SEQ_CST);
+    add_ref(link);
     return S_OK;
 }
 
@@ -99,9 +101,6 @@ static unsigned long release(ShellLink *link)
     return (unsigned long)refs;
 }
 
-static HRESULT link_query_interface(ShellLink *self, const GUID *iid, void **result) { return query_interface(self, iid, result); }
-static unsigned long link_add_ref(ShellLink *self) { return (unsigned long)__atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST); }
-static unsigned long link_release(ShellLink *self) { return release(self); }
 static HRESULT set_description(ShellLink *self, const uint16_t *name) { return set_value(&self->description, name); }
 static HRESULT set_working_directory(ShellLink *self, const uint16_t *dir) { return set_value(&self->working_directory, dir); }
 static HRESULT set_path(ShellLink *self, const uint16_t *file) { return set_value(&self->path, file); }
@@ -113,7 +112,7 @@ static HRESULT set_icon_location(ShellLink *self, const uint16_t *icon_path, int
 }
 
 static HRESULT file_query_interface(void *self, const GUID *iid, void **result) { return query_interface(from_persist_file(self), iid, result); }
-static unsigned long file_add_ref(void *self) { return link_add_ref(from_persist_file(self)); }
+static unsigned long file_add_ref(void *self) { return add_ref(from_persist_file(self)); }
 static unsigned long file_release(void *self) { return release(from_persist_file(self)); }
 
 static HRESULT save(void *self, const uint16_t *file_name, int remember)
@@ -144,7 +143,7 @@ static HRESULT save(void *self, const uint16_t *file_name, int remember)
 
 /* IUnknown's three slots, then IShellLinkW's eighteen in their order. */
 static void *shell_link_vtbl[] = {
-    link_query_interface, link_add_ref, link_release,
+    query_interface, add_ref, release,
     not_implemented /* GetPath */, not_implemented /* GetIDList */, not_implemented /* SetIDList */,
     not_implemented /* GetDescription */, set_description,
     not_implemented /* GetWorkingDirectory */, set_working_directory,
