@@ -19,35 +19,34 @@ public class SetupTests : IDisposable
     };
 
     readonly string work = Directory.CreateTempSubdirectory("setup-test-").FullName;
+    string InstallDir => Path.Combine(work, "X");
 
     public void Dispose() => Directory.Delete(work, true);
 
     [Fact]
     public void SilentInstallCopiesPayloadMakesFoldersAndShortcut()
     {
-        string dir = Path.Combine(work, "X");
-        var (code, output) = Run($"/S --dir {dir} /NOLAUNCH");
+        var (code, output) = Run($"/S --dir {InstallDir} /NOLAUNCH");
 
         Assert.Equal(0, code);
         foreach (string file in Payload)
         {
-            Assert.Equal(File.ReadAllBytes(Source(file)), File.ReadAllBytes(Path.Combine(dir, file)));
+            Assert.Equal(File.ReadAllBytes(Source(file)), File.ReadAllBytes(Path.Combine(InstallDir, file)));
         }
-        Assert.True(Directory.Exists(Path.Combine(dir, "reports")));
-        Assert.True(Directory.Exists(Path.Combine(dir, "updates")));
-        Assert.True(Directory.Exists(Path.Combine(dir, "runtime", "DriverPacks")));
+        Assert.True(Directory.Exists(Path.Combine(InstallDir, "reports")));
+        Assert.True(Directory.Exists(Path.Combine(InstallDir, "updates")));
+        Assert.True(Directory.Exists(Path.Combine(InstallDir, "runtime", "DriverPacks")));
         Assert.DoesNotContain(ProductLine, output);
         // Mono maps the Start Menu folder to "", so the shortcut lands under the working folder.
-        string exe = Path.Combine(dir, "gardeLiaSystemCare.exe");
-        Assert.Equal(new[] { exe, dir, "gardeLia SystemCare", exe + ",0" },
+        string exe = Path.Combine(InstallDir, "gardeLiaSystemCare.exe");
+        Assert.Equal(new[] { exe, InstallDir, "gardeLia SystemCare", exe + ",0" },
             File.ReadAllLines(Path.Combine(work, "Programs", "gardeLia", "gardeLia SystemCare.lnk")));
     }
 
     [Fact]
     public void SilentInstallStartsTheProduct()
     {
-        string dir = Path.Combine(work, "X");
-        Assert.Contains(ProductLine + dir, Run($"--silent --dir {dir}").Output);
+        Assert.Contains(ProductLine + InstallDir, Run($"--silent --dir {InstallDir}").Output);
     }
 
     [Fact]
@@ -65,11 +64,10 @@ public class SetupTests : IDisposable
     [Fact]
     public void SilentFailureExitsWithOneAndNoDialog()
     {
-        string dir = Path.Combine(work, "X");
-        File.WriteAllText(dir, "not a folder");
+        File.WriteAllText(InstallDir, "not a folder");
 
         // A dialog would keep the setup from exiting, and Run fails on that.
-        Assert.Equal(1, Run($"/S --dir {dir} /NOLAUNCH").Code);
+        Assert.Equal(1, Run($"/S --dir {InstallDir} /NOLAUNCH").Code);
         Assert.False(Directory.Exists(Path.Combine(work, "Programs")));
     }
 
@@ -79,32 +77,29 @@ public class SetupTests : IDisposable
     [InlineData(0, true, true, "Return", "Return")]
     public void InteractiveInstallAsksThenInstallsAndOffersToStart(int expectedCode, bool installed, bool started, params string[] keys)
     {
-        string dir = Path.Combine(work, "X");
-        var (code, output) = Run($"/DIR {dir}", keys);
+        var (code, output) = Run($"/DIR {InstallDir}", keys);
 
         Assert.Equal(expectedCode, code);
-        Assert.Equal(installed, File.Exists(Path.Combine(dir, "gardeLiaSystemCare.exe")));
-        Assert.Equal(started, output.Contains(ProductLine + dir));
+        Assert.Equal(installed, File.Exists(Path.Combine(InstallDir, "gardeLiaSystemCare.exe")));
+        Assert.Equal(started, output.Contains(ProductLine + InstallDir));
     }
 
     [Fact]
     public void InteractiveFailureShowsADialogThenExitsWithOne()
     {
-        string dir = Path.Combine(work, "X");
-        File.WriteAllText(dir, "not a folder");
+        File.WriteAllText(InstallDir, "not a folder");
 
-        Assert.Equal(1, Run($"/DIR {dir}", "Return", "Return").Code);
+        Assert.Equal(1, Run($"/DIR {InstallDir}", "Return", "Return").Code);
     }
 
     [Fact]
     public void ReinstallOverwritesTheInstalledCopy()
     {
-        string dir = Path.Combine(work, "X");
-        string version = Path.Combine(dir, "VERSION.txt");
-        Assert.Equal(0, Run($"/S --dir {dir} /NOLAUNCH").Code);
+        string version = Path.Combine(InstallDir, "VERSION.txt");
+        Assert.Equal(0, Run($"/S --dir {InstallDir} /NOLAUNCH").Code);
         File.WriteAllText(version, "changed");
 
-        Assert.Equal(0, Run($"/S --dir {dir} /NOLAUNCH").Code);
+        Assert.Equal(0, Run($"/S --dir {InstallDir} /NOLAUNCH").Code);
         Assert.Equal(File.ReadAllBytes(Source("VERSION.txt")), File.ReadAllBytes(version));
     }
 
