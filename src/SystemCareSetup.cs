@@ -33,10 +33,10 @@ internal static class SystemCareSetup
         // This switch has effect only in silent mode. The interactive path always asks before
         // launching.
         bool noLaunch = HasArg(args, "/NOLAUNCH") || HasArg(args, "--no-launch");
-        string installDir = GetInstallDir(args);
 
         try
         {
+            string installDir = GetInstallDir(args);
             if (!silent)
             {
                 DialogResult result = ShowSetupDialog("Install gardeLia SystemCare", "gardeLia SystemCare " + Version + " will be installed to:", installDir, MessageBoxButtons.OKCancel);

@@ -90,6 +90,8 @@ public class SetupTests : IDisposable
         File.WriteAllText(InstallDir, "not a folder");
 
         Assert.Equal(1, Run($"/DIR {InstallDir}", "Return", "Return").Code);
+        // An empty /DIR value fails before the first dialog, so the failure dialog is the only one.
+        Assert.Equal(1, Run("/DIR ", "Return").Code);
     }
 
     [Fact]
